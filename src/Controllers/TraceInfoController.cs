@@ -61,7 +61,7 @@ public class TraceInfoController : ControllerBase
     }
 
     [HttpGet]
-    public async Task<Resp<TraceInfo>> Find(Guid id, string stationCode, string activityCode)
+    public async Task<Resp<TraceInfo>> Find(Guid id, string? stationCode, string? activityCode)
     {
 
         var info = await this._qryHandler.QueryAsync(new QryTraceInfoDetailsById(id));
@@ -94,7 +94,7 @@ public class TraceInfoController : ControllerBase
     }
 
     [HttpGet]
-    public async Task<Resp<TraceInfo>> FindByPin(string pin, string stationCode, string activityCode)
+    public async Task<Resp<TraceInfo>> FindByPin(string pin, string? stationCode, string? activityCode)
     {
         // A null result means no record has this PIN, and the code returns a 404 error response
         // instead of throwing.
