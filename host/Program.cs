@@ -70,7 +70,7 @@ class ApiKeyAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOp
     {
         var key = Request.Headers["X-Api-Key"].ToString();
         var account = _configuration.GetSection("ApiKeys").GetChildren().FirstOrDefault(c => c.Key == key)?.Value;
-        if (string.IsNullOrEmpty(key) || account is null)
+        if (account is null)
             return Task.FromResult(AuthenticateResult.NoResult());
 
         var identity = new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, account)], SchemeName);

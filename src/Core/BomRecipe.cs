@@ -51,14 +51,13 @@ public class BomRecipeBiz : IBomRecipeBiz
 
     public async Task<FSharpResult<BomRecipe, BizError>> AddBomRecipeAsync(Input_BomRecipe_AddMain input)
     {
-        var taken = await _db.BomRecipes.AnyAsync(r => r.Code == input.Code);
-        return await BizError.ChangeAsync(_db, new BomRecipe { Code = input.Code }, "", r =>
-        {
-            if (taken)
-                return new BizError("409", $"BOM编码已存在：{input.Code}");
-            _db.BomRecipes.Add(r);
-            return null;
-        });
+        if (await _db.BomRecipes.AnyAsync(r => r.Code == input.Code))
+            return FSharpResult<BomRecipe, BizError>.NewError(new BizError("409", $"BOM编码已存在：{input.Code}"));
+
+        var recipe = new BomRecipe { Code = input.Code };
+        _db.BomRecipes.Add(recipe);
+        await _db.SaveChangesAsync();
+        return FSharpResult<BomRecipe, BizError>.NewOk(recipe);
     }
 
     public async Task<FSharpResult<BomRecipe, BizError>> AddBomRecipeItemAsync(Input_BomRecipe_AddItem input)
