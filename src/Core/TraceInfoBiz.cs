@@ -37,11 +37,11 @@ public class TraceInfoBiz : ITraceInfoBiz
             new BomItem { Station = input.StationCode, ActivityCode = input.ActivityCode, BomItemCode = input.BomItemCode, SKU = input.SKU, Consumption = input.Consumption });
 
     public async Task<FSharpResult<TraceInfo, BizError>> RemoveBomItemAsync(Input_TraceInfo_RemoveBomItem input)
-        => await ChangeAsync(await FindAsync(input.TraceInfoId), $"id={input.TraceInfoId}", t =>
+        => await ChangeAsync(input.TraceInfoId, t =>
             t.BomItems.RemoveAll(i => i.Id == input.BomItemId) == 0 ? ItemNotFound("物料", input.BomItemId) : null);
 
     public async Task<FSharpResult<TraceInfo, BizError>> UpdateBomItemAsync(Input_TraceInfo_UpdateBomItem_UsingPIN input)
-        => await ChangeAsync(await FindAsync(input.PIN), $"PIN={input.PIN}", t =>
+        => await ChangeAsync(input.PIN, t =>
         {
             var item = t.BomItems.FirstOrDefault(i => i.Station == input.StationCode && i.ActivityCode == input.ActivityCode && i.BomItemCode == input.BomItemCode);
             if (item is null)
@@ -52,7 +52,7 @@ public class TraceInfoBiz : ITraceInfoBiz
         });
 
     public async Task<FSharpResult<TraceInfo, BizError>> AddProcItemAsync(Input_TraceInfo_AddProcItem input)
-        => await ChangeAsync(await FindAsync(input.PIN), $"PIN={input.PIN}", t =>
+        => await ChangeAsync(input.PIN, t =>
         {
             if (input.DeleteExisting)
                 t.ProcItems.RemoveAll(i => i.Station == input.Station && i.ActivityCode == input.ActivityCode && i.Key == input.Key);
@@ -61,11 +61,11 @@ public class TraceInfoBiz : ITraceInfoBiz
         });
 
     public async Task<FSharpResult<TraceInfo, BizError>> RemoveProcItemAsync(Input_TraceInfo_RemoveProcItem input)
-        => await ChangeAsync(await FindAsync(input.TraceInfoId), $"id={input.TraceInfoId}", t =>
+        => await ChangeAsync(input.TraceInfoId, t =>
             t.ProcItems.RemoveAll(i => i.Id == input.ProcItemId) == 0 ? ItemNotFound("过程数据", input.ProcItemId) : null);
 
     public async Task<FSharpResult<TraceInfo, BizError>> UpdateProcItemAsync(Input_TraceInfo_UpdateProcItem input)
-        => await ChangeAsync(await FindAsync(input.TraceInfoId), $"id={input.TraceInfoId}", t =>
+        => await ChangeAsync(input.TraceInfoId, t =>
         {
             var item = t.ProcItems.FirstOrDefault(i => i.Id == input.ProcItemId);
             if (item is null)
@@ -84,7 +84,7 @@ public class TraceInfoBiz : ITraceInfoBiz
     private async Task<FSharpResult<TraceInfo, BizError>> BindPinAsync(Guid id, string pin, bool force)
     {
         var taken = await _db.TraceInfos.AnyAsync(t => t.PIN == pin && t.Id != id);
-        return await ChangeAsync(await FindAsync(id), $"id={id}", t =>
+        return await ChangeAsync(id, t =>
         {
             if (t.PIN is not null && !force)
                 return new BizError("409", $"追溯信息已绑定PIN：{t.PIN}");
@@ -112,6 +112,12 @@ public class TraceInfoBiz : ITraceInfoBiz
     private Task<TraceInfo?> FindAsync(Guid id) => _qryHandler.QueryAsync(new QryTraceInfoDetailsById(id));
 
     private Task<TraceInfo?> FindAsync(string pin) => _qryHandler.QueryAsync(new QryTraceInfoDetailsWithPIN(pin));
+
+    private async Task<FSharpResult<TraceInfo, BizError>> ChangeAsync(Guid id, Func<TraceInfo, BizError?> change)
+        => await ChangeAsync(await FindAsync(id), $"id={id}", change);
+
+    private async Task<FSharpResult<TraceInfo, BizError>> ChangeAsync(string pin, Func<TraceInfo, BizError?> change)
+        => await ChangeAsync(await FindAsync(pin), $"PIN={pin}", change);
 
     private Task<FSharpResult<TraceInfo, BizError>> ChangeAsync(TraceInfo? info, string key, Func<TraceInfo, BizError?> change)
         => BizError.ChangeAsync(_db, info, string.Format(TraceInfoLocalizationDefines.指定的追溯信息不存在, key), change);
