@@ -48,13 +48,13 @@ public class BomRecipesController : ControllerBase {
 
     [HttpGet]
     public async Task<Resp<BomRecipe>> FindAsync(int id) {
-        var _ =  await _qryHandler.QueryAsync(id);
+        var recipe = await _qryHandler.QueryAsync(id);
         // A null query result means no recipe has that id; the reply carries error code "404" and
         // a localized message formatted with the id, rather than an HTTP 404 status.
-        if (_ is null)
+        if (recipe is null)
             return ErrorInfo.MakeNew("404", _localizer[RecipeLocalizationDefines.指定ID的BOM不存在, id]);
 
-        return _.ToSuccessfulResp();
+        return recipe.ToSuccessfulResp();
     }
 
     [HttpPost]
