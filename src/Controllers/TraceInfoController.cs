@@ -103,7 +103,7 @@ public class TraceInfoController : ControllerBase
         {
             return ErrorInfo.MakeNew(
                 code: "404",
-                message: this._localizer[TraceInfoLocalizationDefines.指定的追溯信息不存在, $"PIN=" + pin]
+                message: this._localizer[TraceInfoLocalizationDefines.指定的追溯信息不存在, $"PIN={pin}"]
             );
         }
 
