@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using MeldeRo.Traces.Core;
 using MeldeRo.Traces.DAL.Impl;
@@ -122,7 +123,7 @@ public class TraceInfoController : ControllerBase
     }
 
     private string? GetUserId()
-        => this.HttpContext.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        => this.HttpContext.User?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
 
 
     [HttpPost]
